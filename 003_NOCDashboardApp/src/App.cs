@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NOCDashboard.App;
+
+public partial class App : Application
+{
+}
