@@ -1,0 +1,6 @@
+namespace NOCDashboard.Shared.Interfaces;
+
+public interface IRefreshable
+{
+    Task RefreshAsync();
+}
