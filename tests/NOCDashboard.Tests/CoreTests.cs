@@ -68,6 +68,27 @@ public class CoreTests
         Assert.Equal(countAtStop, counter.Count);
     }
 
+    [Fact]
+    public async Task RefreshServiceGoesOnPastAWidgetThatThrows()
+    {
+        var counter = new CountingRefreshable();
+        var service = new RefreshService(1);
+        service.Register(new ThrowingRefreshable());
+        service.Register(counter);
+
+        service.Start();
+        for (int i = 0; i < 50 && counter.Count == 0; i++)
+            await Task.Delay(100);
+        service.Stop();
+
+        Assert.True(counter.Count > 0);
+    }
+
+    private sealed class ThrowingRefreshable : IRefreshable
+    {
+        public Task RefreshAsync() => throw new HttpRequestException("network down");
+    }
+
     private sealed class PlainWidget : WidgetBase
     {
     }

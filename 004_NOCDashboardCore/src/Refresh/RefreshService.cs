@@ -38,7 +38,8 @@ namespace NOCDashboard.Core.Refresh
 
         /// <summary>
         /// Widgets refresh one after another, each awaited before the next starts. Elapsed can fire
-        /// again while a slow pass is still running, so passes may overlap.
+        /// again while a slow pass is still running, so passes may overlap. A widget whose refresh
+        /// throws is passed over, so the exception can't escape this async void handler.
         /// </summary>
         private async void TimerElapsed(
             object? sender,
@@ -48,7 +49,13 @@ namespace NOCDashboard.Core.Refresh
                 var widget
                 in _widgets)
             {
-                await widget.RefreshAsync();
+                try
+                {
+                    await widget.RefreshAsync();
+                }
+                catch
+                {
+                }
             }
         }
     }
