@@ -575,7 +575,10 @@ namespace NOCDashboard.App.Controls
             // The file is read again on every load; a missing or unreadable file gives an empty
             // map, so the widget keeps its default.
             Dictionary<string, string> colors =
-                LoadWidgetColors();
+                LoadWidgetColors()
+                ?? new Dictionary<
+                    string,
+                    string>();
 
             if (!colors.TryGetValue(
                 WidgetId,
@@ -620,9 +623,14 @@ namespace NOCDashboard.App.Controls
             }
 
             // Read-modify-write of the whole file; two writers at once can lose each other's
-            // entries, since the last write wins.
-            Dictionary<string, string> colors =
+            // entries, since the last write wins. An unreadable file is left as it is.
+            Dictionary<string, string>? colors =
                 LoadWidgetColors();
+
+            if (colors == null)
+            {
+                return;
+            }
 
             // Stored as #RRGGBB; any alpha in the parsed colour is dropped by ToHex.
             colors[WidgetId] =
@@ -643,11 +651,12 @@ namespace NOCDashboard.App.Controls
                 return;
             }
 
-            Dictionary<string, string> colors =
+            Dictionary<string, string>? colors =
                 LoadWidgetColors();
 
-            // Writes the file only when an entry actually existed.
-            if (colors.Remove(WidgetId))
+            // Writes the file only when it could be read and an entry actually existed.
+            if (colors != null &&
+                colors.Remove(WidgetId))
             {
                 SaveWidgetColors(
                     colors);
@@ -680,7 +689,10 @@ namespace NOCDashboard.App.Controls
                 nameof(BorderBrushValue));
         }
 
-        private static Dictionary<string, string>
+        /// <summary>
+        /// Null when the file exists but can't be read or parsed, so callers don't overwrite it.
+        /// </summary>
+        private static Dictionary<string, string>?
             LoadWidgetColors()
         {
             try
@@ -707,9 +719,7 @@ namespace NOCDashboard.App.Controls
             }
             catch
             {
-                return new Dictionary<
-                    string,
-                    string>();
+                return null;
             }
         }
 

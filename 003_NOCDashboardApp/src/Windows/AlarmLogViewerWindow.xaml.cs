@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using NOCDashboard.App.Services;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -105,14 +106,21 @@ public partial class AlarmLogViewerWindow : Window
         var lines = new List<string> { "Timestamp,Level,Source,Widget,Message" };
         lines.AddRange(_visibleEntries.Select(x =>
             string.Join(",",
-                Csv(x.Timestamp.ToString("yyyy-MM-dd HH:mm:ss")),
+                Csv(x.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
                 Csv(x.Level.ToString()),
                 Csv(x.Source),
                 Csv(x.Widget),
                 Csv(x.Message))));
 
         // The BOM is written so spreadsheet tools detect UTF-8 in the exported file.
-        File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(ex.Message, "Export Alarm Logs", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void OpenFolder_Click(object sender, RoutedEventArgs e)
@@ -137,7 +145,7 @@ public partial class AlarmLogViewerWindow : Window
     private static string ToText(IEnumerable<AlarmLogEntry> entries)
     {
         return string.Join(Environment.NewLine, entries.Select(x =>
-            $"{x.Timestamp:yyyy-MM-dd HH:mm:ss} | {x.Level.ToString().ToUpperInvariant(),-8} | {x.Source} | {x.Widget} | {x.Message}"));
+            $"{x.Timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)} | {x.Level.ToString().ToUpperInvariant(),-8} | {x.Source} | {x.Widget} | {x.Message}"));
     }
 
     private static string Csv(string value)
